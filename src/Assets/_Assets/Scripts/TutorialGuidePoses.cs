@@ -1,0 +1,7 @@
+using UnityEngine;
+
+[System.Serializable]
+public class TutorialGuidePoses
+{
+    public Vector2[] targetPositions;
+}
