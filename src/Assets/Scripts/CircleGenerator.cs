@@ -477,7 +477,7 @@ public class CircleGenerator : MonoBehaviour
 		else
 		{
 			AddScore( (count +1) * Circle.scores[(int)circle.size - 1]  );
-			circle.CheckForMerges();
+			circle.CheckForMerges(true);
 		}
 	}
 

@@ -42,7 +42,7 @@ public class ProgressManager : MonoBehaviour
 				PlayerPrefs.SetInt(numberOfDaysPlayedInARowPlayerPref, 
 					PlayerPrefs.GetInt(numberOfDaysPlayedInARowPlayerPref, 1) + 1);
 			}
-			else
+			else if (timeDifference.TotalHours >= 48)
 			{
 				PlayerPrefs.SetInt(numberOfDaysPlayedInARowPlayerPref, 1);
 			}
@@ -108,5 +108,6 @@ public class ProgressManager : MonoBehaviour
 	private void OnNewHighScore()
 	{
 		skinManager.UpdateSkinLocks();
+		CheckForRateUs();
 	}
 }

@@ -37,6 +37,7 @@ public class SkinManager : MonoBehaviour
     private void Start()
     {
         SelectSkin(PlayerPrefs.GetInt("SelectedSkin", 0));
+        HandlerForUnsupportedDevices();
     }
 
     private void Init()

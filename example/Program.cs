@@ -1,0 +1,13 @@
+// Starts the game: `dotnet run --project example [-- preferences-file]`, then one command a line on standard input
+// (tap NAME, shoot X Y, back, yes, no, wait SECONDS, show). The end of input, or the game quitting, ends it.
+using System;
+using UnityEngine;
+
+var host = new Host(args.Length > 0 ? args[0] : "2kpop.prefs.txt", Environment.TickCount);
+Console.Write(host.Show());
+string line;
+while (!Application.hasQuit && (line = Console.ReadLine()) != null)
+{
+    Console.WriteLine("> " + line);
+    Console.Write(host.Run(line));
+}
