@@ -13,10 +13,12 @@ public class Host
 {
     public readonly Scene Scene;
 
-    public Host(string prefsFile = null, int seed = 0)
+    // beforeStart: what the phone holds before the game opens (saved preferences, the device).
+    public Host(string prefsFile = null, int seed = 0, Action beforeStart = null)
     {
         Engine.Reset(seed);
         PlayerPrefs.Open(prefsFile);
+        beforeStart?.Invoke();
         PopUpManager.isPopupShown = false;   // a fresh start of the game's code
         Scene = new Scene();
         Frames(1);
@@ -120,7 +122,8 @@ public class Host
         string[] shown = panels.Where(p => p.panel.gameObject.activeInHierarchy && p.panel.alpha > 0.01f).Select(p => p.name).ToArray();
         s.Append($"screen: {(shown.Length > 0 ? string.Join(", ", shown) : "game")}");
         if (Scene.Foreground.childCount > 0)
-            s.Append(" | open: " + string.Join(" ", Enumerable.Range(0, Scene.Foreground.childCount).Select(i => Scene.Foreground.GetChild(i).name)));
+            s.Append(" | open: " + string.Join(" ", Enumerable.Range(0, Scene.Foreground.childCount).Select(i => Scene.Foreground.GetChild(i))
+                .Select(b => b.name + (b.GetComponent<Image>().sprite ? $"[{b.GetComponent<Image>().sprite.name}]" : ""))));
         if (Scene.NewSkinDot.activeSelf) s.Append(" | new skin dot");
         s.Append($"\nscore {Scene.Score.text} | high score {Scene.HighScore.text}");
         if (Scene.GameOver.gameObject.activeInHierarchy) s.Append($" | final score {Scene.FinalScore.text}");
