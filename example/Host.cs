@@ -143,7 +143,8 @@ public class Host
             }
             s.Append("\n");
         }
-        foreach (string line in Stubs.Recorder.Lines) s.Append($"phone: {line}\n");
+        foreach (var same in Stubs.Recorder.Lines.GroupBy(l => l))
+            s.Append($"phone: {same.Key}{(same.Count() > 1 ? $" (x{same.Count()})" : "")}\n");
         Stubs.Recorder.Lines.Clear();
         return s.ToString();
     }
