@@ -61,9 +61,12 @@ public class Host
             return $"no button named '{name}' (buttons: {string.Join(", ", Scene.Buttons.Keys)})\n";
         if (!Tappable(button)) return $"{name} cannot be tapped now\n";
         var rect = (RectTransform)button.transform;
-        Scene.UI.OnButtonDown(rect);
-        Scene.UI.OnPointerUp(rect);
-        button.onClick.Invoke();
+        Deliver(() =>
+        {
+            Scene.UI.OnButtonDown(rect);
+            Scene.UI.OnPointerUp(rect);
+            button.onClick.Invoke();
+        });
         Wait(.5f);
         return "";
     }
@@ -80,6 +83,13 @@ public class Host
         bool Covers(Component overlay) => overlay.gameObject.activeInHierarchy && order.IndexOf(overlay.transform) > order.IndexOf(button.transform)
             && !Inside(button, overlay);
         return !Scene.Overlays.Any(o => o.blocksRaycasts && o.alpha > 0.01f && Covers(o)) && !(Scene.Fader != button.GetComponent<Image>() && Covers(Scene.Fader));
+    }
+
+    // As Unity's event system does, an exception from a handler is logged and the game goes on.
+    static void Deliver(Action handler)
+    {
+        try { handler(); }
+        catch (Exception e) { Engine.Report(e); }
     }
 
     static bool Inside(Component c, Component group)
@@ -110,7 +120,8 @@ public class Host
 
     public string Answer(bool yes)
     {
-        if (!YesNoDialogController.Answer(yes)) return "no dialog is up\n";
+        if (!YesNoDialogController.Shown) return "no dialog is up\n";
+        Deliver(() => YesNoDialogController.Answer(yes));
         Wait(.5f);
         return "";
     }

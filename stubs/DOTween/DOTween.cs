@@ -66,7 +66,7 @@ namespace DG.Tweening
 
     public class Tweener : Tween
     {
-        public virtual Tweener ChangeStartValue(object newStartValue, float newDuration = -1) => this;
+        public virtual Tweener ChangeStartValue(object newStartValue) => this;
     }
 
     sealed class TweenerCore<T> : Tweener
@@ -79,12 +79,11 @@ namespace DG.Tweening
         internal override void Begin() => start = getter();
         internal override void Apply(float position) => setter(lerp(start, end, position));
 
-        public override Tweener ChangeStartValue(object newStartValue, float newDuration = -1)
+        public override Tweener ChangeStartValue(object newStartValue)
         {
             start = (T)newStartValue;
             started = true;
             elapsed = 0;
-            if (newDuration > 0) duration = newDuration;
             return this;
         }
     }

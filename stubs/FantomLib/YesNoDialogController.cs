@@ -19,13 +19,11 @@ namespace FantomLib
             Stubs.Recorder.Record("dialog up: " + name);
         }
 
-        public static bool Answer(bool yes)
+        public static void Answer(bool yes)
         {
             YesNoDialogController dialog = Shown;
             Shown = null;
-            if (!dialog) return false;
-            (yes ? dialog.OnYes : dialog.OnNo).Invoke();
-            return true;
+            if (dialog) (yes ? dialog.OnYes : dialog.OnNo).Invoke();
         }
     }
 }

@@ -26,8 +26,6 @@ namespace UnityEngine
 
         public static bool operator !=(Object a, Object b) => !(a == b);
 
-        public override string ToString() => name;
-
         // Destroyed at the end of the frame, or after t seconds.
         public static void Destroy(Object obj, float t = 0)
         {

@@ -61,12 +61,6 @@ namespace UnityEngine
         public static void SetInt(string key, int value) => Set(key, value);
         public static void SetString(string key, string value) => Set(key, value);
         public static bool HasKey(string key) => values.ContainsKey(key);
-
-        public static void DeleteAll()
-        {
-            values.Clear();
-            if (file != null) File.WriteAllText(file, "");
-        }
     }
 
     public enum KeyCode { Escape = 27 }
@@ -175,7 +169,6 @@ namespace UnityEngine
         public void SetVectorArray(string property, Vector4[] values) => properties[property] = values;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public int GetInt(string property) => properties.TryGetValue(property, out object v) ? (int)v : 0;
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public sealed class SpriteRenderer : Component
