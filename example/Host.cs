@@ -145,7 +145,8 @@ public class Host
             s.Append("skins: " + string.Join("  ", Scene.Cells.Select(c => c.name + Marks(c))) + "\n");
         if (Scene.Popup.gameObject.activeInHierarchy)
         {
-            s.Append($"popup: {Scene.Challenge.text}");
+            Image scheme = Scene.ColorScheme;
+            s.Append($"popup: {Scene.Challenge.text} | colours: {(scheme.material ? "material " + scheme.material.name : "sprite " + scheme.sprite?.name)}");
             if (Scene.Unlocked.gameObject.activeInHierarchy) s.Append(" | UNLOCKED");
             else
             {
