@@ -139,7 +139,8 @@ public class Host
         s.Append($"\nscore {Scene.Score.text} | high score {Scene.HighScore.text}");
         if (Scene.GameOver.gameObject.activeInHierarchy) s.Append($" | final score {Scene.FinalScore.text}");
         var gate = (RectTransform)Scene.Gate.transform;
-        s.Append($" | gate {100 * ((RectTransform)gate.GetChild(0)).sizeDelta.x / (gate.rect.width / 2):0}%\n");
+        s.Append($" | gate {100 * ((RectTransform)gate.GetChild(0)).sizeDelta.x / (gate.rect.width / 2):0}%");
+        s.Append(gate.GetChild(0).GetComponent<Image>().color != Scene.Skins.skins[PlayerPrefs.GetInt("SelectedSkin", 0)].gateColor1 ? " blinking\n" : "\n");
         AppendBoard(s);
         if (Scene.SkinsPanel.gameObject.activeInHierarchy)
             s.Append("skins: " + string.Join("  ", Scene.Cells.Select(c => c.name + Marks(c))) + "\n");

@@ -156,6 +156,12 @@ public class JobTests : GameTest
         game.Wait(3);
         Assert.Equal(score, Score);
         Assert.Empty(BoardCircles());
+
+        Tap("Retry");
+        game.Shoot(.25f, 0);
+        Tap("Pause", "Home", "Play");
+        game.Wait(6);
+        Assert.DoesNotContain("blinking", game.Show());
     }
 
     [Fact]
@@ -174,7 +180,7 @@ public class JobTests : GameTest
         Assert.Equal($"{6 * v}", scene.HighScore.text);
         Assert.Equal(6 * v, GooglePlayGames.PlayGamesPlatform.Instance.scores["YOUR_LEADERBOARD_ID"]);
         Assert.Equal(1, Pref("TimesPlayed"));
-        Assert.True(Pref("NumberOfMerges") >= 2);
+        Assert.Equal(2, Pref("NumberOfMerges"));
         Tap("ShareScore");
         Assert.Contains(Stubs.Recorder.Lines, l => l.StartsWith("open URL twitter://post") && l.Contains($"+{6 * v}+points"));
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 // The rules that the jobs rest on, related cases together.
@@ -78,6 +79,25 @@ public class RuleTests : GameTest
     }
 
     static GameObject Part(SkinView cell, string name) => cell.GetComponentsInChildren<Transform>(true).First(t => t.name == name).gameObject;
+
+    // The gate
+
+    [Fact]
+    public void A_fill_without_blink_never_blinks_and_a_new_fill_replaces_the_running_one()
+    {
+        GateController gate = scene.Gate;
+        Image left = gate.transform.GetChild(0).GetComponent<Image>();
+        Color normal = left.color;
+        float half = ((RectTransform)gate.transform).rect.width / 2;
+        gate.Fill(0, 4, false);
+        game.Wait(3.6f);
+        Assert.Equal(normal, left.color);
+
+        gate.Fill(0, 10, true);
+        gate.Fill(.5f, 1, true);
+        game.Wait(2);
+        Assert.Equal(half / 2, ((RectTransform)left.transform).sizeDelta.x, 1);
+    }
 
     // Skin unlocking
 

@@ -18,6 +18,8 @@ public class GateController : MonoBehaviour
     Image leftImage;
     Image rightImage;
     Tween fillTween;
+    Tween resetTween;
+    Coroutine blinkCoroutine;
 
     void Awake()
     {
@@ -38,6 +40,12 @@ public class GateController : MonoBehaviour
     public void Fill(float percent, float transitionDuration, bool blink)
     {
         percent = Mathf.Clamp01(percent);
+        if (fillTween != null)
+            fillTween.Kill(false);
+        if (resetTween != null)
+            resetTween.Kill(true);
+        if (blinkCoroutine != null)
+            StopCoroutine(blinkCoroutine);
 
         float size = leftPart.sizeDelta.x;
         fillTween = DOTween.To(() => size, t =>
@@ -46,7 +54,8 @@ public class GateController : MonoBehaviour
             rightPart.sizeDelta = new Vector2(t, leftPart.sizeDelta.y);
         }, percent * maxIndicatorWidth, transitionDuration).SetEase(Ease.Linear);
 
-        StartCoroutine(StartBlinking(blinkFrequency, transitionDuration - startBlinkingTime));
+        if (blink)
+            blinkCoroutine = StartCoroutine(StartBlinking(blinkFrequency, transitionDuration - startBlinkingTime));
     }
 
     IEnumerator StartBlinking(float frequency, float delay)
@@ -88,8 +97,12 @@ public class GateController : MonoBehaviour
         isBlinking = false;
         if (fillTween != null)
             fillTween.Kill(false);
+        if (blinkCoroutine != null)
+            StopCoroutine(blinkCoroutine);
+        leftImage.color = normalColor;
+        rightImage.color = normalColor;
 
-        DOTween.To(() => size, t =>
+        resetTween = DOTween.To(() => size, t =>
         {
             leftPart.sizeDelta = new Vector2(t, leftPart.sizeDelta.y);
             rightPart.sizeDelta = new Vector2(t, leftPart.sizeDelta.y);

@@ -169,6 +169,7 @@ public class Circle : MonoBehaviour
             if (currCircle.size == this.size && !currCircle.AboutToMerge)
             {
                 this.AboutToMerge = true;
+                currCircle.AboutToMerge = true;
                 circleList.Add(currCircle);
                 var currHighest = currCircle.CheckForMerges(false, false, circleList);
 
