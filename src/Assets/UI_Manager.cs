@@ -165,8 +165,8 @@ public class UI_Manager : MonoBehaviour
             leaderboardInitialized = true;
 
             int oldHighScore = PlayerPrefs.GetInt("HighScore", 0);
-            int recordedscore = PlayerPrefs.GetInt("LeaderboardRecordedScore", 0);
-            if (recordedscore < oldHighScore)
+            int recordedScore = PlayerPrefs.GetInt("LeaderboardRecordedScore", 0);
+            if (recordedScore < oldHighScore)
             {
                 ReportScore(oldHighScore, LEADERBOARD_ID);
             }

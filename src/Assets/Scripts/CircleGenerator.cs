@@ -399,16 +399,16 @@ public class CircleGenerator : MonoBehaviour
 			sum += activeCirclePrefabs[i].probability;
 			if( value <  sum )
 			{
-				Circle cc = activeCirclePrefabs[i].prefab.GetComponent<Circle>();
-				cc.color = skin.circleColors[(int)cc.size];
-				cc.GetComponent<SpriteRenderer>().color = cc.color;
+				Circle circle = activeCirclePrefabs[i].prefab.GetComponent<Circle>();
+				circle.color = skin.circleColors[(int)circle.size];
+				circle.GetComponent<SpriteRenderer>().color = circle.color;
 				return activeCirclePrefabs[i].prefab; 
 			}
 		}
-		Circle ccX = activeCirclePrefabs[0].prefab.GetComponent<Circle>();
+		Circle defaultCircle = activeCirclePrefabs[0].prefab.GetComponent<Circle>();
 
-		ccX.color = skin.circleColors[(int)ccX.size];
-		ccX.GetComponent<SpriteRenderer>().color = ccX.color;
+		defaultCircle.color = skin.circleColors[(int)defaultCircle.size];
+		defaultCircle.GetComponent<SpriteRenderer>().color = defaultCircle.color;
 		return activeCirclePrefabs[0].prefab;
 	}
 		
@@ -722,9 +722,9 @@ public class CircleGenerator : MonoBehaviour
 		guideRing.gameObject.SetActive( true );
 		guideRing.localScale = Vector3.one;
 		guideRing.DOScale( fireGuideMaxScale, fireGuideTimePeriod ).SetEase( fireGuideAnimEase ).SetLoops( -1 );
-		var soriteRendererX = guideRing.GetComponent<SpriteRenderer>();
-		soriteRendererX.color = new Color( ringColor.r, ringColor.g, ringColor.b, 1 );
-		soriteRendererX.DOFade( 0, fireGuideTimePeriod ).SetEase( fireGuideAnimEase ).SetLoops( -1 );
+		var ringSpriteRenderer = guideRing.GetComponent<SpriteRenderer>();
+		ringSpriteRenderer.color = new Color( ringColor.r, ringColor.g, ringColor.b, 1 );
+		ringSpriteRenderer.DOFade( 0, fireGuideTimePeriod ).SetEase( fireGuideAnimEase ).SetLoops( -1 );
 
 		return guideRing;
 	}

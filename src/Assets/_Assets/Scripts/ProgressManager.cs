@@ -16,7 +16,7 @@ public class ProgressManager : MonoBehaviour
 	private string numberOfCirclesShotPlayerPref = Enum.GetName(typeof(UnlockConditions), UnlockConditions.NumberOfCirclesShot);
 	private string numberOfMergesPlayerPref = Enum.GetName(typeof(UnlockConditions), UnlockConditions.NumberOfMerges);
 	private string numberOfDaysPlayedInARowPlayerPref = Enum.GetName(typeof(UnlockConditions), UnlockConditions.NumberOfDaysPlayedInARow);
-	private string nThDayPlayed = Enum.GetName(typeof(UnlockConditions), UnlockConditions.N_thDayPlayed);
+	private string nThDayPlayedPlayerPref = Enum.GetName(typeof(UnlockConditions), UnlockConditions.N_thDayPlayed);
 	private string scorePlayerPref = Enum.GetName(typeof(UnlockConditions), UnlockConditions.Score);
 
 	private void Start()
@@ -49,8 +49,8 @@ public class ProgressManager : MonoBehaviour
 
 			if (timeDifference.TotalHours >= 24)
 			{
-				PlayerPrefs.SetInt(nThDayPlayed, 
-					PlayerPrefs.GetInt(nThDayPlayed, 1) + 1);
+				PlayerPrefs.SetInt(nThDayPlayedPlayerPref, 
+					PlayerPrefs.GetInt(nThDayPlayedPlayerPref, 1) + 1);
 				PlayerPrefs.SetString("LastDayPlayed", currentTime.ToString());
 			}
 		}

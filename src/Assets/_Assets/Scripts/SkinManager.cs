@@ -81,11 +81,11 @@ public class SkinManager : MonoBehaviour
                 selectedSkinView = skinCells[skinId];
             });
 
-            var RectTransform = selectedCheckmarkTransform.GetComponent<RectTransform>();
+            var rectTransform = selectedCheckmarkTransform.GetComponent<RectTransform>();
             selectedCheckmarkTransform.DOKill(true);
-            var finalValue = RectTransform.sizeDelta;
-            RectTransform.sizeDelta = Vector2.zero;
-            RectTransform.DOSizeDelta(finalValue, 0.25f).SetEase(Ease.OutQuart);
+            var finalValue = rectTransform.sizeDelta;
+            rectTransform.sizeDelta = Vector2.zero;
+            rectTransform.DOSizeDelta(finalValue, 0.25f).SetEase(Ease.OutQuart);
         }
 
         SetNewState(skinId, false);
@@ -127,8 +127,8 @@ public class SkinManager : MonoBehaviour
     {
         string adsWatchedPref = string.Format(VIDEO_ADS_WATCHED_FOR_SKIN_FORMAT, skinId);
 
-        int currentNubmerOfAdsWatched = PlayerPrefs.GetInt(adsWatchedPref, 0);
-        PlayerPrefs.SetInt(adsWatchedPref, ++currentNubmerOfAdsWatched);
+        int currentNumberOfAdsWatched = PlayerPrefs.GetInt(adsWatchedPref, 0);
+        PlayerPrefs.SetInt(adsWatchedPref, ++currentNumberOfAdsWatched);
 
         print(skinId);
 
@@ -227,8 +227,8 @@ public class SkinData
             return true;
         }
 
-        string skinNameFormated = string.Format(SkinManager.SKIN_NAME_FORMAT, skinId);
-        if (PlayerPrefs.GetInt(skinNameFormated, 0) > 0)
+        string skinNameFormatted = string.Format(SkinManager.SKIN_NAME_FORMAT, skinId);
+        if (PlayerPrefs.GetInt(skinNameFormatted, 0) > 0)
         {
             return true;
         }
@@ -259,7 +259,7 @@ public class SkinData
 
         if (result)
         {
-            PlayerPrefs.SetInt(skinNameFormated, 1);
+            PlayerPrefs.SetInt(skinNameFormatted, 1);
             NotificationManager.FireEvent("OnSkinUnlocked", skinId);
         }
 
