@@ -216,7 +216,7 @@ public class UI_Manager : MonoBehaviour
         UpdateHighScoreText();
 
         // dots
-        SetNewSkinDotActive(PlayerPrefs.GetInt("NewSkinUnlockedDotState", 0) > 0 ? true : false);
+        SetNewSkinDotActive(PlayerPrefs.GetInt("NewSkinUnlockedDotState", 0) > 0);
 
         // internals
         rateUsColor = rateUsImage.color;

@@ -123,7 +123,7 @@ public class CircleGenerator : MonoBehaviour
 		NotificationManager.Subscribe( this, "OnCirclesReleased" );
 		initialPos = transform.position;
 		rowPosMargin = sqrtThree * circleSize / 2;
-		circleLayer = (LayerMask)passiveCirclePrefabs[0].gameObject.layer;
+		circleLayer = passiveCirclePrefabs[0].layer;
 		CirclesInOneRow = Mathf.FloorToInt( rowWidth / circleSize );
 		CheckForTutorial();
 	}
@@ -337,10 +337,9 @@ public class CircleGenerator : MonoBehaviour
 
 	public bool DoesPositionHaveNeighbor( Vector3 pos )
 	{
-		Collider2D col = null;
 		for( int j = 0; j < Circle.neighborCheckPoses.Length; j++ )
 		{
-			col = Physics2D.OverlapPoint( pos + ( Circle.neighborCheckPoses[ j ] * CirclePhysicalSize ), neighborCheckLayer );
+			Collider2D col = Physics2D.OverlapPoint( pos + ( Circle.neighborCheckPoses[ j ] * CirclePhysicalSize ), neighborCheckLayer );
 			if( col )
 			{
 				return true;
@@ -447,8 +446,7 @@ public class CircleGenerator : MonoBehaviour
 	public Vector2 SnapPosition( Vector2 pos, bool local = false )
 	{
 		Vector2 localPos = pos - new Vector2( transform.position.x, transform.position.y );
-		int rowNo;
-		rowNo = Mathf.RoundToInt( localPos.y / (circleSize * sqrtThree / 2) );
+		int rowNo = Mathf.RoundToInt( localPos.y / (circleSize * sqrtThree / 2) );
 		localPos.y = rowNo * (sqrtThree * circleSize / 2);
 		float rowPosOffset = rowNo % 2 == 0 ? circleSize / 2 : circleSize;
 		localPos.x = -rowWidth / 2 + rowPosOffset + Mathf.Round( ( localPos.x + rowWidth / 2 - rowPosOffset ) / circleSize ) * circleSize;
@@ -663,11 +661,11 @@ public class CircleGenerator : MonoBehaviour
 
 	void UpdateGuiding()
 	{
-		for( int i = 0; i < activeGuideRings.Count; i-- , i++)
+		for( int i = 0; i < activeGuideRings.Count; )
 		{
 			activeGuideRings[i].DOKill();
 			activeGuideRings[i].GetComponent<SpriteRenderer>().DOKill();
-			activeGuideRings[i].transform.gameObject.SetActive(false );
+			activeGuideRings[i].gameObject.SetActive(false );
 			
 			guideRingPool.Enqueue( activeGuideRings[i] );
 			
@@ -716,7 +714,7 @@ public class CircleGenerator : MonoBehaviour
 		}
 		else
 		{
-			guideRing = Instantiate( guideRingPrefab, Vector3.zero, Quaternion.identity, transform ).GetComponent<Transform>();
+			guideRing = Instantiate( guideRingPrefab, Vector3.zero, Quaternion.identity, transform ).transform;
 		}
 		activeGuideRings.Add(guideRing);
 		guideRing.gameObject.SetActive( true );

@@ -51,7 +51,7 @@ public class TutorialManager : MonoBehaviour, IInput {
     private Transform handTransform;
     private Vector3 guideHandStartPos;
 
-    private DG.Tweening.Tweener[] pulsateTweens;
+    private Tweener[] pulsateTweens;
     private Coroutine tutorialHandCoroutine;
     private Vector3 startTouchPos;
 
@@ -81,15 +81,15 @@ public class TutorialManager : MonoBehaviour, IInput {
 
         nextPhaseAnimParamID = Animator.StringToHash("NextPhase");
 
-        handTransform = handAnimator.GetComponent<Transform>();
+        handTransform = handAnimator.transform;
         handTransform.gameObject.SetActive(false);
         guideHandStartPos = handTransform.position;
 
-        pulsateTweens = new DG.Tweening.Tweener[guideCircles.Length];
+        pulsateTweens = new Tweener[guideCircles.Length];
         for (int i = 0; i < guideCircles.Length; i++) {
             SpriteRenderer rend = guideCircles[i].GetComponent<SpriteRenderer>();
             rend.color = new Color(rend.color.r, rend.color.g, rend.color.b, pulsateStartAlpha);
-            pulsateTweens[i] = rend.DOFade(pulsateEndAlpha, 0.4f).SetEase(DG.Tweening.Ease.InOutCirc).SetLoops(-1, DG.Tweening.LoopType.Yoyo);
+            pulsateTweens[i] = rend.DOFade(pulsateEndAlpha, 0.4f).SetEase(Ease.InOutCirc).SetLoops(-1, LoopType.Yoyo);
         }
     }
 

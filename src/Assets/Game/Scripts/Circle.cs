@@ -36,7 +36,7 @@ public class Circle : MonoBehaviour
             for (int i = 0; i < neighborCheckPoses.Length; i++)
             {
                 if (!this) return false;
-                var hit = Physics2D.OverlapPoint(transform.position + neighborCheckPoses[i] * circleGenerator.CirclePhysicalSize * .75f, (int)circleGenerator.ceilLayer);
+                var hit = Physics2D.OverlapPoint(transform.position + neighborCheckPoses[i] * circleGenerator.CirclePhysicalSize * .75f, circleGenerator.ceilLayer);
                 if (hit) return true;
             }
             return false;
@@ -56,7 +56,7 @@ public class Circle : MonoBehaviour
         }
     }
 
-    public static readonly Vector3[] neighborCheckPoses = { new Vector2(.5f, (float)Math.Sqrt(3) / 2), // Top right
+    public static readonly Vector3[] neighborCheckPoses = { new Vector2(.5f, Mathf.Sqrt(3) / 2), // Top right
         new Vector2(-.5f, Mathf.Sqrt(3) / 2), // Top left
         new Vector2(1f, 0), // East
         new Vector2(-1f, 0), // West
@@ -232,17 +232,14 @@ public class Circle : MonoBehaviour
     public void ShakeNeighbors(AnimationCurve ease, float amplitude, Color flashColor, float flashIntensity, float duration)
     {
         //Shake
-        foreach (var trans in neighbors.ConvertAll(circle => circle.transform))
+        foreach (var neighbor in neighbors.ConvertAll(circle => circle.transform))
         {
-            var neighbor = trans;
-            var neighborSprite = neighbor.GetComponent<SpriteRenderer>();
-
             //Direction
             var direction = (neighbor.localPosition - transform.localPosition).normalized;
 
             Vector3 endPos = neighbor.localPosition + direction * amplitude;
 
-            var tweener = DOTween.To(() => neighbor.localPosition, x => neighbor.localPosition = x, endPos, duration)
+            DOTween.To(() => neighbor.localPosition, x => neighbor.localPosition = x, endPos, duration)
                 .SetEase(ease);
         }
     }

@@ -143,7 +143,7 @@ public class PopUpManager : MonoBehaviour
         if (unlocked)
         {
             unlockedTxt.gameObject.SetActive(true);
-            conditionsWrapper.gameObject.SetActive(false);
+            conditionsWrapper.SetActive(false);
 
             unlockedTxt.rectTransform.DOScale(2f, 0);
             unlockedTxt.DOColor(Color.clear, 0);

@@ -73,7 +73,7 @@ public class SkinManager : MonoBehaviour
 
             selectedCheckmarkTransform.SetParent(skinCells[skinId].transform, false);
             skinCells[skinId].shadow.gameObject.SetActive(true);
-            selectedCheckmarkTransform.transform.SetSiblingIndex(0);
+            selectedCheckmarkTransform.SetSiblingIndex(0);
 
             selectedCheckmarkTransform.localPosition = Vector3.zero;
             skinCells[skinId].shadow.DOFade(1, 0.2f).OnComplete(() =>
