@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-// One short test for each job of ../shared/JOBS.md, through the example's scene and commands.
+// One short test for each job the game offers, through the example's scene and commands.
 public class JobTests : GameTest
 {
     float GateFill => ((RectTransform)scene.Gate.transform.GetChild(0)).sizeDelta.x;

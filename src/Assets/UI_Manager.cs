@@ -558,7 +558,7 @@ public class UI_Manager : MonoBehaviour
         float angle = (((bundle.Length - 1) * marginAngle / 2f) * Mathf.Deg2Rad) + 90 * Mathf.Deg2Rad;
         for (int i = 0; i < bundle.Length; i++)
         {
-            bundle[i] = bundleTransform.GetChild(0);   // since the child list changes, child at index 0 will always be unsued
+            bundle[i] = bundleTransform.GetChild(0);   // since the child list changes, child at index 0 will always be unused
             bundle[i].SetParent(foregroundBundleWrapper);
 
             var button = bundle[i].GetComponent<RectTransform>();
@@ -589,7 +589,7 @@ public class UI_Manager : MonoBehaviour
         Transform[] bundle = new Transform[bundleTransform.childCount];
         for (int i = 0; i < bundle.Length; i++)
         {
-            bundle[i] = bundleTransform.GetChild(0);   // since the child list changes, child at index 0 will always be unsued
+            bundle[i] = bundleTransform.GetChild(0);   // since the child list changes, child at index 0 will always be unused
             bundle[i].SetParent(foregroundBundleWrapper);
 
             var button = bundle[i].GetComponent<RectTransform>();

@@ -10,7 +10,7 @@ public class GateController : MonoBehaviour
     [SerializeField] Color normalColor;
     [SerializeField] Color blinkColor;
     [SerializeField] float blinkFrequency; // Hz
-    [SerializeField] float startBlinkingTime = 5; // секунд до окончания, когда начнет мигать
+    [SerializeField] float startBlinkingTime = 5; // seconds before the end when it starts blinking
 
     RectTransform rectTransform;
     bool isBlinking;
