@@ -61,7 +61,7 @@ public class GunController : MonoBehaviour
 
 	public void SetTutorialInput( bool state )
 	{
-		input = state ? (IInput)tutorialManager : popInput;
+		input = state ? tutorialManager : popInput;
 	}
 
 	void LoadCircle( GameObject prefab )
